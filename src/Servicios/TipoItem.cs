@@ -1,0 +1,8 @@
+namespace RalsaRex.Servicios;
+
+public enum TipoItem
+{
+    Canal = 0,
+    Pelicula = 1,
+    Serie = 2,
+}
