@@ -319,7 +319,7 @@ namespace RalsaRex.Escenas
 
         private void PintarLogosPlataformas()
         {
-            var ps = Plataformas.Streaming.Where(p => p.Logo.Length > 0).ToList();
+            var ps = Servicios.Plataformas.Streaming.Where(p => p.Logo.Length > 0).ToList();
             if (ps.Count == 0)
             {
                 return;

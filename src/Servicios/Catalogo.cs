@@ -29,15 +29,15 @@ public sealed class Catalogo
         Canales = canalesT.Result;
         var conCanales = new HashSet<string>(Canales.Select(c => c.CategoriaId));
         var lista = new List<Categoria> { new("", "Todos los canales"), new("Fav", "Favoritos") };
+        lista.Add(new Categoria("MostViewed", "Los Mas Vistos"));
+        lista.AddRange(catsT.Result.Where(c => conCanales.Contains(c.Id)));
+        CategoriasVivo = lista;
         MasVistos = await Xtream.MasVistosAsync(Canales.Where(c => !EsAdultoAuto(c, TipoItem.Canal)).ToList(),
             Config.Actual.EndpointsMasVistos, ct);
         if (MasVistos.Count == 0)
         {
             MasVistos = Canales.Where(c => !EsAdultoAuto(c, TipoItem.Canal)).Take(10).ToList();
         }
-        lista.Add(new Categoria("MostViewed", "Los Mas Vistos"));
-        lista.AddRange(catsT.Result.Where(c => conCanales.Contains(c.Id)));
-        CategoriasVivo = lista;
         CanalesListos = true;
         Cambio?.Invoke();
     }

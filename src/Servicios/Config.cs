@@ -65,7 +65,7 @@ public static class Config
 
     private static async Task<ConfigRemota> LeerRemotaAsync()
     {
-        using var peticion = new HttpRequestMessage(HttpMethod.Get, UrlBootstrap);
+        using var peticion = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("RALSAREX_CONFIG") ?? UrlBootstrap);
         peticion.Headers.TryAddWithoutValidation("User-Agent", $"{UserAgent} (Windows)");
 
         using var respuesta = await Cliente.SendAsync(peticion);
