@@ -32,6 +32,34 @@ public static class Pantallas
         return new Rect(izquierda, derecha);
     }
 
+    /// <summary>Cómo estaba cada ventana antes de pasar a pantalla completa.</summary>
+    private sealed record Antes(WindowStyle Estilo, WindowState Estado, ResizeMode Tamano, Rect Marco);
+
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window, Antes> Completas = new();
+
+    public static bool EnCompleta(Window ventana) => Completas.TryGetValue(ventana, out _);
+
+    /// <summary>Pasa la ventana a pantalla completa sobre su monitor, o la devuelve a como estaba.</summary>
+    public static void AlternarCompleta(Window ventana)
+    {
+        if (Completas.TryGetValue(ventana, out var antes))
+        {
+            Completas.Remove(ventana);
+            ventana.WindowStyle = antes.Estilo;
+            ventana.ResizeMode = antes.Tamano;
+            (ventana.Left, ventana.Top, ventana.Width, ventana.Height) = (antes.Marco.Left, antes.Marco.Top, antes.Marco.Width, antes.Marco.Height);
+            ventana.WindowState = antes.Estado;
+            return;
+        }
+        var monitor = MonitorDe(ventana);
+        Completas.Add(ventana, new Antes(ventana.WindowStyle, ventana.WindowState, ventana.ResizeMode,
+            new Rect(ventana.Left, ventana.Top, ventana.Width, ventana.Height)));
+        ventana.WindowState = WindowState.Normal;
+        ventana.WindowStyle = WindowStyle.None;
+        ventana.ResizeMode = ResizeMode.NoResize;
+        (ventana.Left, ventana.Top, ventana.Width, ventana.Height) = (monitor.Left, monitor.Top, monitor.Width, monitor.Height);
+    }
+
     [DllImport("user32.dll")]
     private static extern IntPtr MonitorFromWindow(IntPtr ventana, uint opciones);
 
