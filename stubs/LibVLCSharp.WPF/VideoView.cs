@@ -1,6 +1,6 @@
 // Sustituto de LibVLCSharp.WPF, que NuGet no sirve aquí: solo el VideoView que usan
 // Inicio y TvEnVivo. Una ventana nativa hija (HwndHost) donde libVLC pinta el vídeo,
-// con el contenido del control encima.
+// con el contenido del control encima (la ventana nativa lo tapa mientras hay vídeo).
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
