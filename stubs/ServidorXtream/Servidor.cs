@@ -108,7 +108,23 @@ public sealed class Servidor : IDisposable
     private JsonObject? Buscar(string lista, string clave, string? id) =>
         Elementos(lista).FirstOrDefault(e => e[clave]?.ToString() == id);
 
-    /// <summary>Listado público: sin las claves internas y filtrado por categoría si se pide.</summary>
+    /// <summary>Copia sin las claves internas de datos.json.</summary>
+    private static JsonObject Publico(JsonObject e)
+    {
+        var copia = e.DeepClone().AsObject();
+        foreach (var clave in Internas) copia.Remove(clave);
+        return copia;
+    }
+
+    /// <summary>El "info" de una ficha: los datos públicos más los de su ficha.</summary>
+    private static JsonObject Info(JsonObject e)
+    {
+        var info = Publico(e);
+        foreach (var (clave, valor) in e["ficha"]!.AsObject()) info[clave] = valor?.DeepClone();
+        return info;
+    }
+
+    /// <summary>Listado público, filtrado por categoría si se pide.</summary>
     private string Listado(string lista, string? categoria)
     {
         var salida = new JsonArray();
@@ -116,10 +132,7 @@ public sealed class Servidor : IDisposable
         {
             bool entra = categoria is null || e["category_id"]?.ToString() == categoria
                          || (e["category_ids"]?.AsArray().Any(c => c?.ToString() == categoria) ?? false);
-            if (!entra) continue;
-            var copia = e.DeepClone().AsObject();
-            foreach (var clave in Internas) copia.Remove(clave);
-            salida.Add(copia);
+            if (entra) salida.Add(Publico(e));
         }
         return salida.ToJsonString();
     }
@@ -128,49 +141,16 @@ public sealed class Servidor : IDisposable
     {
         var s = Buscar("series", "series_id", id);
         if (s is null) return "[]";
-        var ficha = s["ficha"]!;
-        var episodios = new JsonObject();
-        var temporadas = new JsonArray();
-        foreach (var (numero, lista) in s["temporadas"]!.AsObject())
+        var episodios = s["temporadas"]!.DeepClone().AsObject();   // ya con la forma del panel
+        var temporadas = episodios.Select(t => (JsonNode)new JsonObject
         {
-            var eps = new JsonArray();
-            foreach (var e in lista!.AsArray())
-            {
-                eps.Add(new JsonObject
-                {
-                    ["id"] = e!["id"]!.ToString(),
-                    ["episode_num"] = e["episode_num"]!.DeepClone(),
-                    ["title"] = e["title"]!.DeepClone(),
-                    ["container_extension"] = e["container_extension"]!.DeepClone(),
-                    ["season"] = int.Parse(numero),
-                    ["info"] = new JsonObject
-                    {
-                        ["plot"] = e["plot"]!.DeepClone(),
-                        ["duration_secs"] = e["duration_secs"]!.DeepClone(),
-                        ["movie_image"] = s["cover"]!.DeepClone(),
-                    },
-                });
-            }
-            episodios[numero] = eps;
-            temporadas.Add(new JsonObject { ["season_number"] = int.Parse(numero), ["episode_count"] = eps.Count });
-        }
+            ["season_number"] = int.Parse(t.Key),
+            ["episode_count"] = t.Value!.AsArray().Count,
+        });
         return new JsonObject
         {
-            ["seasons"] = temporadas,
-            ["info"] = new JsonObject
-            {
-                ["name"] = s["name"]!.DeepClone(),
-                ["cover"] = s["cover"]!.DeepClone(),
-                ["plot"] = s["plot"]!.DeepClone(),
-                ["cast"] = ficha["cast"]!.DeepClone(),
-                ["director"] = ficha["director"]!.DeepClone(),
-                ["genre"] = s["genre"]!.DeepClone(),
-                ["releaseDate"] = s["releaseDate"]!.DeepClone(),
-                ["rating"] = s["rating"]!.DeepClone(),
-                ["backdrop_path"] = s["backdrop_path"]!.DeepClone(),
-                ["youtube_trailer"] = ficha["youtube_trailer"]!.DeepClone(),
-                ["category_id"] = s["category_id"]!.DeepClone(),
-            },
+            ["seasons"] = new JsonArray(temporadas.ToArray()),
+            ["info"] = Info(s),
             ["episodes"] = episodios,
         }.ToJsonString();
     }
@@ -179,33 +159,13 @@ public sealed class Servidor : IDisposable
     {
         var p = Buscar("peliculas", "stream_id", id);
         if (p is null) return """{"info":[],"movie_data":[]}""";
-        var ficha = p["ficha"]!;
-        int segundos = (int)ficha["duration_secs"]!;
-        return new JsonObject
-        {
-            ["info"] = new JsonObject
-            {
-                ["name"] = p["name"]!.DeepClone(),
-                ["movie_image"] = p["stream_icon"]!.DeepClone(),
-                ["backdrop_path"] = ficha["backdrop_path"]!.DeepClone(),
-                ["plot"] = p["plot"]!.DeepClone(),
-                ["cast"] = ficha["cast"]!.DeepClone(),
-                ["director"] = ficha["director"]!.DeepClone(),
-                ["genre"] = p["genre"]!.DeepClone(),
-                ["releasedate"] = p["year"]!.DeepClone(),
-                ["rating"] = p["rating"]!.DeepClone(),
-                ["youtube_trailer"] = ficha["youtube_trailer"]!.DeepClone(),
-                ["duration_secs"] = segundos,
-                ["duration"] = TimeSpan.FromSeconds(segundos).ToString(@"hh\:mm\:ss"),
-            },
-            ["movie_data"] = new JsonObject
-            {
-                ["stream_id"] = p["stream_id"]!.DeepClone(),
-                ["name"] = p["name"]!.DeepClone(),
-                ["container_extension"] = p["container_extension"]!.DeepClone(),
-                ["category_id"] = p["category_id"]!.DeepClone(),
-            },
-        }.ToJsonString();
+        var info = Info(p);
+        info["movie_image"] = p["stream_icon"]!.DeepClone();
+        info["releasedate"] = p["year"]!.DeepClone();
+        var datos = new JsonObject();
+        foreach (var clave in new[] { "stream_id", "name", "container_extension", "category_id" })
+            datos[clave] = p[clave]!.DeepClone();
+        return new JsonObject { ["info"] = info, ["movie_data"] = datos }.ToJsonString();
     }
 
     /// <summary>Guía corta: los programas del canal seguidos, desde la hora en punto actual.</summary>
