@@ -45,6 +45,7 @@ public partial class PlayerWindow : Window
         Titulo.Text = r.Titulo;
         Subtitulo.Text = r.Subtitulo;
         Aviso.Text = "";
+        BotonPausa.Content = "❚❚";   // lo nuevo empieza sonando aunque lo anterior estuviera en pausa
         Barra.Visibility = Mandos.Visibility = r.EnVivo ? Visibility.Collapsed : Visibility.Visible;
         try
         {
