@@ -62,6 +62,7 @@ public sealed class Prefs
     public HashSet<string> BloqueadasPeliculas { get; set; } = [];
     public HashSet<string> BloqueadasSeries { get; set; } = [];
 
+    [JsonIgnore]
     public Sesion? Sesion => HaySesion
         ? new Sesion(Host, Puerto, Protocolo, Usuario, Clave)
         : null;

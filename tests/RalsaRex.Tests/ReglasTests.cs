@@ -48,6 +48,15 @@ public class ReglasTests
     }
 
     [Fact]
+    public void Prefs_Guardar_NoEscribeLaClaveEnClaro()
+    {
+        new Prefs { Host = "servidor.example", Usuario = "demo" }.Guardar();
+
+        Assert.DoesNotContain("\"Clave\"", File.ReadAllText(Path.Combine(Prefs.Carpeta, "config.json")));
+        Assert.Equal("demo", Prefs.Cargar().Usuario);
+    }
+
+    [Fact]
     public void Prefs_Pin()
     {
         var p = new Prefs();
