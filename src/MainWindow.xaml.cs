@@ -111,15 +111,16 @@ public partial class MainWindow : Window
 
     public void Ayudar(string texto) => Pie.Text = texto;
 
-    /// <summary>Vuelve a pedir todo al servidor y repinta la escena que se ve.</summary>
+    /// <summary>Vuelve a pedir todo al servidor y repinta las escenas ya creadas.</summary>
     public async Task RecargarTodoAsync()
     {
         App.Catalogo.Epg.Clear();
         await CargarAsync(App.Catalogo.CargarVivoAsync);
         await CargarAsync(App.Catalogo.CargarVodAsync);
         // Inicio.Recargar es quien llama aquí: a Inicio se le repinta mostrándolo otra vez.
+        foreach (var escena in _escenas.Values)
+            if (escena is not Escenas.Inicio) escena.Recargar();
         if (_actual is Escenas.Inicio) _actual.AlMostrar();
-        else _actual?.Recargar();
     }
 
     // MARK: - Control parental
@@ -150,7 +151,7 @@ public partial class MainWindow : Window
     {
         switch (e.Key)
         {
-            case Key.Escape when _actual is not Escenas.Inicio:
+            case Key.Escape when _actual is not null and not Escenas.Inicio:
                 AbrirInicio();
                 break;
             case Key.F5:
