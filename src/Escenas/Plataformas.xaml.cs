@@ -249,6 +249,7 @@ public partial class Plataformas : System.Windows.Controls.UserControl, MainWind
         _actual = null;
         Detalle.Visibility = Visibility.Collapsed;
         Hub.Visibility = Visibility.Visible;
+        MainWindow.Instancia?.ActualizarCabecera();
         PintarHub();
     }
 
