@@ -55,6 +55,8 @@ public partial class PlayerWindow : Window
                 {
                     EnableHardwareDecoding = App.Prefs.Decodificador != "software",
                     Volume = App.Prefs.Volumen,
+                    EnableMouseInput = false,
+                    EnableKeyInput = false,
                 };
                 _mp.Playing += (_, _) => Dispatcher.BeginInvoke(() => { _empezo = true; Aviso.Text = ""; });
                 _mp.EncounteredError += (_, _) => Dispatcher.BeginInvoke(SiguienteUrl);
