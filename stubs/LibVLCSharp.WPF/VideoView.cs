@@ -1,6 +1,6 @@
 // Sustituto de LibVLCSharp.WPF, que NuGet no sirve aquí: solo el VideoView que usan
-// Inicio y TvEnVivo. Una ventana nativa hija (HwndHost) donde libVLC pinta el vídeo,
-// con el contenido del control encima (la ventana nativa lo tapa mientras hay vídeo).
+// Inicio y TvEnVivo. Una ventana nativa hija (HwndHost) donde libVLC pinta el vídeo; el
+// contenido del control va en una ventana WPF transparente aparte, colocada encima del vídeo.
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -14,12 +14,16 @@ public class VideoView : ContentControl
     private Grid? _raiz;
     private Anfitrion? _anfitrion;
     private MediaPlayer? _mediaPlayer;
+    private object? _contenido;
+    private Window? _encima;
 
     public VideoView()
     {
-        var raiz = new FrameworkElementFactory(typeof(Grid), "Raiz");
-        raiz.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
-        Template = new ControlTemplate(typeof(VideoView)) { VisualTree = raiz };
+        Template = new ControlTemplate(typeof(VideoView)) { VisualTree = new FrameworkElementFactory(typeof(Grid), "Raiz") };
+        Loaded += (_, _) => AbrirEncima();
+        Unloaded += (_, _) => _encima?.Close();
+        LayoutUpdated += (_, _) => Colocar();
+        IsVisibleChanged += (_, _) => Colocar();
     }
 
     /// <summary>Reproductor que pinta en esta vista; al darlo se crea la ventana nativa.</summary>
@@ -46,10 +50,62 @@ public class VideoView : ContentControl
         if (_anfitrion is null)
         {
             _anfitrion = new Anfitrion(this);
-            _raiz.Children.Insert(0, _anfitrion);   // debajo del contenido
+            _raiz.Children.Add(_anfitrion);
         }
         if (_anfitrion.Handle != IntPtr.Zero) _mediaPlayer.Hwnd = _anfitrion.Handle;
     }
+
+    /// <summary>Pasa el contenido a una ventana transparente, sin barra de tareas ni activación, sobre el vídeo.</summary>
+    private void AbrirEncima()
+    {
+        if (Content is { } c) { Content = null; _contenido = c; }
+        if (_contenido is null || _encima is not null || Window.GetWindow(this) is not { } duena) return;
+        var encima = _encima = new Window
+        {
+            WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = System.Windows.Media.Brushes.Transparent,
+            ShowInTaskbar = false, ShowActivated = false, Owner = duena, Content = _contenido,
+        };
+        EventHandler mover = (_, _) => Colocar();
+        duena.LocationChanged += mover;
+        encima.SourceInitialized += (_, _) =>
+        {
+            IntPtr hwnd = new WindowInteropHelper(encima).Handle;
+            SetWindowLong(hwnd, GwlEstiloEx, GetWindowLong(hwnd, GwlEstiloEx) | WsExNoActivar);
+        };
+        encima.Closed += (_, _) =>
+        {
+            duena.LocationChanged -= mover;
+            encima.Content = null;   // el contenido queda libre para la próxima ventana
+            if (_encima == encima) _encima = null;
+        };
+        Colocar();
+    }
+
+    /// <summary>Ajusta la ventana de encima al área del control (de píxeles del dispositivo a unidades WPF).</summary>
+    private void Colocar()
+    {
+        if (_encima is null) return;
+        if (!IsVisible || PresentationSource.FromVisual(this) is not { CompositionTarget: { } destino })
+        {
+            _encima.Hide();
+            return;
+        }
+        Point arriba = destino.TransformFromDevice.Transform(PointToScreen(new Point(0, 0)));
+        Point abajo = destino.TransformFromDevice.Transform(PointToScreen(new Point(ActualWidth, ActualHeight)));
+        _encima.Left = arriba.X;
+        _encima.Top = arriba.Y;
+        _encima.Width = Math.Max(0, abajo.X - arriba.X);
+        _encima.Height = Math.Max(0, abajo.Y - arriba.Y);
+        if (!_encima.IsVisible) _encima.Show();
+    }
+
+    private const int GwlEstiloEx = -20, WsExNoActivar = 0x08000000;
+
+    [DllImport("user32.dll")]
+    private static extern int GetWindowLong(IntPtr hwnd, int indice);
+
+    [DllImport("user32.dll")]
+    private static extern int SetWindowLong(IntPtr hwnd, int indice, int valor);
 
     /// <summary>Ventana nativa hija; los clics la atraviesan hasta WPF.</summary>
     private sealed class Anfitrion(VideoView vista) : HwndHost
