@@ -117,9 +117,9 @@ public partial class MainWindow : Window
         App.Catalogo.Epg.Clear();
         await CargarAsync(App.Catalogo.CargarVivoAsync);
         await CargarAsync(App.Catalogo.CargarVodAsync);
-        // Inicio.Recargar es quien llama aquí: a Inicio se le repinta mostrándolo otra vez.
         foreach (var escena in _escenas.Values)
             if (escena is not Escenas.Inicio) escena.Recargar();
+        // Inicio.Recargar es quien llama aquí: a Inicio se le repinta mostrándolo otra vez.
         if (_actual is Escenas.Inicio) _actual.AlMostrar();
     }
 

@@ -19,7 +19,8 @@ public class VideoView : ContentControl
 
     public VideoView()
     {
-        Template = new ControlTemplate(typeof(VideoView)) { VisualTree = new FrameworkElementFactory(typeof(Grid), "Raiz") };
+        var raiz = new FrameworkElementFactory(typeof(Grid), "Raiz");
+        Template = new ControlTemplate(typeof(VideoView)) { VisualTree = raiz };
         Loaded += (_, _) => AbrirEncima();
         Unloaded += (_, _) => _encima?.Close();
         LayoutUpdated += (_, _) => Colocar();
@@ -62,7 +63,8 @@ public class VideoView : ContentControl
         if (_contenido is null || _encima is not null || Window.GetWindow(this) is not { } duena) return;
         var encima = _encima = new Window
         {
-            WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = System.Windows.Media.Brushes.Transparent,
+            WindowStyle = WindowStyle.None, AllowsTransparency = true,
+            Background = System.Windows.Media.Brushes.Transparent,
             ShowInTaskbar = false, ShowActivated = false, Owner = duena, Content = _contenido,
         };
         EventHandler mover = (_, _) => Colocar();
@@ -94,8 +96,8 @@ public class VideoView : ContentControl
         Point abajo = destino.TransformFromDevice.Transform(PointToScreen(new Point(ActualWidth, ActualHeight)));
         _encima.Left = arriba.X;
         _encima.Top = arriba.Y;
-        _encima.Width = Math.Max(0, abajo.X - arriba.X);
-        _encima.Height = Math.Max(0, abajo.Y - arriba.Y);
+        _encima.Width = abajo.X - arriba.X;
+        _encima.Height = abajo.Y - arriba.Y;
         if (!_encima.IsVisible) _encima.Show();
     }
 
