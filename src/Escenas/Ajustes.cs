@@ -161,6 +161,10 @@ public partial class Ajustes : UserControl, MainWindow.IEscena
                         PintarEstadoParental();
                         if (!App.Prefs.HayPin) return;
                     }
+                    // Quitar un bloqueo pide el PIN si la sesión no está desbloqueada.
+                    else if (bloqueadas.Contains(c.Id) && !App.ParentalDesbloqueado
+                             && new PinDialog(PinDialog.Modo.Pedir) { Owner = Window.GetWindow(this) }.ShowDialog() != true)
+                        return;
 
                     if (bloqueadas.Contains(c.Id)) bloqueadas.Remove(c.Id);
                     else bloqueadas.Add(c.Id);
