@@ -36,7 +36,7 @@ public static class Actualizador
     {
         var v = Config.Actual.Version;
         if (v is null || v.Codigo <= CodigoActual) return null;
-        if (!v.UrlDescarga.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return null;
+        if (!v.UrlDescarga.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return null;
         return v;
     }
 
