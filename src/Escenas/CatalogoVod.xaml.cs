@@ -226,10 +226,11 @@ namespace RalsaRex.Escenas
             if (MainWindow.Instancia?.PermitirCategoria(_tipo, it.CategoriaId) == false) return;
             if (_tipo == TipoItem.Pelicula)
             {
-                var ext = _peli?.Extension is { Length: > 0 } x ? x : it.Extension;
+                var peli = _armada?.Id == it.Id ? _peli : null;   // la ficha cargada es la de la armada
+                var ext = peli?.Extension is { Length: > 0 } x ? x : it.Extension;
                 await Reproductor.AbrirAsync(owner,
                     new Reproducible(it.Nombre, new List<string> { App.Sesion.UrlPelicula(it.Id, ext) },
-                        false, Reproductor.EntradaPelicula(it, ext), _peli?.DuracionSeg ?? 0));
+                        false, Reproductor.EntradaPelicula(it, ext), peli?.DuracionSeg ?? 0));
             }
             else
             {
