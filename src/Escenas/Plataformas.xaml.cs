@@ -33,7 +33,8 @@ public partial class Plataformas : System.Windows.Controls.UserControl, MainWind
     {
         var cat = App.Catalogo;
         CargandoHub.Visibility = cat.VodListo ? Visibility.Collapsed : Visibility.Visible;
-        var todos = cat.Peliculas.Concat(cat.Series).ToList();
+        // Lo bloqueado no cuenta, igual que en el detalle.
+        var todos = cat.Peliculas.Concat(cat.Series).Where(i => !cat.Bloqueada(i.CategoriaId, i.Tipo)).ToList();
 
         Streaming.ItemsSource = Servicios.Plataformas.Streaming
             .Select(p => new ChipPlataforma { Plataforma = p, Total = cat.VodListo ? todos.Count(p.Contiene) : 0 })
