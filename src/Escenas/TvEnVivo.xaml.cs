@@ -148,6 +148,7 @@ public partial class TvEnVivo : UserControl, MainWindow.IEscena
         _epgCts?.Cancel();
         CancellationTokenSource cts = _epgCts = new CancellationTokenSource();
         Epg.Children.Clear();
+        EpgCargando.Visibility = Visibility.Collapsed;   // la carga cancelada no lo oculta
         Catalogo cat = App.Catalogo;
         if (!cat.Epg.TryGetValue(canal.Id, out List<ProgramaEpg>? programas))
         {
