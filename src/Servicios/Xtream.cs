@@ -19,18 +19,21 @@ public sealed record Sesion(string Host, string Puerto, string Protocolo, string
         return $"{Base}/player_api.php?username={u}&password={p}{act}{extra}";
     }
 
+    /// <summary>Usuario y clave escapados para ir en la ruta de los vídeos.</summary>
+    private string Ruta => Uri.EscapeDataString(Usuario) + "/" + Uri.EscapeDataString(Clave);
+
     public List<string> UrlsCanal(string id, string formato = "auto")
     {
-        string m3u8 = $"{Base}/live/{Usuario}/{Clave}/{id}.m3u8";
-        string ts = $"{Base}/live/{Usuario}/{Clave}/{id}.ts";
+        string m3u8 = $"{Base}/live/{Ruta}/{id}.m3u8";
+        string ts = $"{Base}/live/{Ruta}/{id}.ts";
         return formato == "ts" ? [ts, m3u8] : [m3u8, ts];
     }
 
     public string UrlPelicula(string id, string ext) =>
-        $"{Base}/movie/{Usuario}/{Clave}/{id}.{(string.IsNullOrWhiteSpace(ext) ? "mp4" : ext)}";
+        $"{Base}/movie/{Ruta}/{id}.{(string.IsNullOrWhiteSpace(ext) ? "mp4" : ext)}";
 
     public string UrlEpisodio(string id, string ext) =>
-        $"{Base}/series/{Usuario}/{Clave}/{id}.{(string.IsNullOrWhiteSpace(ext) ? "mp4" : ext)}";
+        $"{Base}/series/{Ruta}/{id}.{(string.IsNullOrWhiteSpace(ext) ? "mp4" : ext)}";
 }
 
 public sealed record InfoCuenta(string Usuario, string Estado, string Conexiones, string Expira);

@@ -67,6 +67,17 @@ public class ReglasTests
     }
 
     [Fact]
+    public void Sesion_UrlsDeVideo_LlevanUsuarioYClaveEscapados()
+    {
+        var s = new Sesion("servidor.example", "8080", "http", "ana maria", "c/l#a?ve");
+        foreach (string url in s.UrlsCanal("101").Append(s.UrlPelicula("1001", "mkv")).Append(s.UrlEpisodio("5001", "")))
+        {
+            string[] segmentos = new Uri(url).Segments.Select(x => Uri.UnescapeDataString(x.TrimEnd('/'))).ToArray();
+            Assert.Equal(["ana maria", "c/l#a?ve"], segmentos[2..4]);
+        }
+    }
+
+    [Fact]
     public void HoraEvento_MesEnTextoYEnNumero()
     {
         int anio = DateTime.Now.Year;
