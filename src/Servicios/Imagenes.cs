@@ -54,7 +54,11 @@ public static class Imagenes
 
                 // EndInit no falla si el host no responde: la descarga pasa en
                 // segundo plano, así que los errores quedan escritos aquí.
-                imagen.DownloadFailed += (_, e) => Registrar("descarga fallida", url, e.ErrorException?.Message);
+                imagen.DownloadFailed += (_, e) =>
+                {
+                    lock (Cache) Cache.Remove(clave);   // que la próxima vez se intente de nuevo
+                    Registrar("descarga fallida", url, e.ErrorException?.Message);
+                };
                 imagen.DecodeFailed += (_, e) => Registrar("decodificacion fallida", url, e.ErrorException?.Message);
 
                 if (Cache.Count > 4000)
