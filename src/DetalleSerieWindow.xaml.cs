@@ -72,7 +72,7 @@ public partial class DetalleSerieWindow : Window
             if (_serie.Fondo.Length > 0) Fondo.Source = Imagenes.Obtener(_serie.Fondo, 900) ?? Fondo.Source;
 
             // Si ahora hay fondo propio (que no sea el póster reaprovechado), quitamos el blurr y la opacidad añadidos.
-            if (Fondo.Effect is not null && Fondo.Source != Poster.Source)
+            if (Fondo.Effect is not null && _serie.Fondo.Length > 0 && Fondo.Source != Poster.Source)
             {
                 Fondo.Effect = null;
                 Fondo.Opacity = 1;
