@@ -161,10 +161,9 @@ public partial class Ajustes : UserControl, MainWindow.IEscena
                         PintarEstadoParental();
                         if (!App.Prefs.HayPin) return;
                     }
-                    // Quitar un bloqueo pide el PIN si la sesión no está desbloqueada.
                     else if (bloqueadas.Contains(c.Id) && !App.ParentalDesbloqueado
                              && new PinDialog(PinDialog.Modo.Pedir) { Owner = Window.GetWindow(this) }.ShowDialog() != true)
-                        return;
+                        return;   // quitar un bloqueo pide el PIN si la sesión no está desbloqueada
 
                     if (bloqueadas.Contains(c.Id)) bloqueadas.Remove(c.Id);
                     else bloqueadas.Add(c.Id);
