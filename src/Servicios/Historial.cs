@@ -22,7 +22,7 @@ public sealed class Historial
     private static string Ruta => Path.Combine(Prefs.Carpeta, "historial.json");
 
     public Dictionary<string, Entrada> Posiciones { get; set; } = new();
-    public HashSet<string> Vistos { get; set; } = new();
+    public List<string> Vistos { get; set; } = new();
 
     /// <summary>Último episodio de cada serie, con su temporada y su capítulo.</summary>
     public Dictionary<string, UltimoCapitulo> Series { get; set; } = new();
@@ -57,7 +57,7 @@ public sealed class Historial
             }
             if (Vistos.Count > 800)
             {
-                Vistos = new HashSet<string>(Vistos.Skip(Vistos.Count - 800));
+                Vistos = Vistos.Skip(Vistos.Count - 800).ToList();
             }
 
             var temporal = Ruta + ".tmp";
@@ -94,6 +94,7 @@ public sealed class Historial
     public void MarcarVisto(string id)
     {
         Posiciones.Remove(id);
+        Vistos.Remove(id);
         Vistos.Add(id);
         Guardar();
     }
