@@ -161,13 +161,13 @@ public partial class Ajustes : UserControl, MainWindow.IEscena
                         PintarEstadoParental();
                         if (!App.Prefs.HayPin) return;
                     }
-                    else if (bloqueadas.Contains(c.Id) && !App.ParentalDesbloqueado
-                             && new PinDialog(PinDialog.Modo.Pedir) { Owner = Window.GetWindow(this) }.ShowDialog() != true)
+                    else if (MainWindow.Instancia?.PermitirCategoria(_tipoParental, c.Id) == false)
                         return;   // quitar un bloqueo pide el PIN si la sesión no está desbloqueada
 
                     if (bloqueadas.Contains(c.Id)) bloqueadas.Remove(c.Id);
                     else bloqueadas.Add(c.Id);
                     App.Prefs.Guardar();
+                    PintarEstadoParental();
                     PintarParental();
                 };
                 control = boton;
