@@ -115,7 +115,7 @@ namespace RalsaRex.Escenas
             {
                 Mensaje.Text = cat.VodListo
                     ? (q.Length > 0 ? $"No hay resultados para \"{q}\"." :
-                       (Categorias.SelectedItem as Categoria)?.Id == "Fav" ? "Sin favoritos. Pulsa F sobre un título para guardarlo." : "Nada por aquí.")
+                       (Categorias.SelectedItem as Categoria)?.Id == Categoria.Favoritos ? "Sin favoritos. Pulsa F sobre un título para guardarlo." : "Nada por aquí.")
                     : "Buscando en todas las categorías…";
                 Mensaje.Visibility = Visibility.Visible;
                 MostrarMas.Visibility = Visibility.Collapsed;

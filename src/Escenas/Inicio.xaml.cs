@@ -194,7 +194,7 @@ namespace RalsaRex.Escenas
 
             PararPrevia();
             await Reproductor.AbrirCanalAsync(Window.GetWindow(this), _canalPrevia,
-                App.Catalogo.Filtrar(TipoItem.Canal, "MostViewed"));
+                App.Catalogo.Filtrar(TipoItem.Canal, Categoria.MasVistos));
             if (_visible)
             {
                 VistaPrevia();

@@ -54,7 +54,7 @@ public partial class TvEnVivo : UserControl, MainWindow.IEscena
     {
         Catalogo c = App.Catalogo;
         Categorias.ItemsSource = c.CategoriasVivo;
-        string? id = _categoriaInicial ?? (c.MasVistos.Count > 0 ? "MostViewed" : "");
+        string? id = _categoriaInicial ?? (c.MasVistos.Count > 0 ? Categoria.MasVistos : Categoria.Todos);
         Categoria? sel = c.CategoriasVivo.FirstOrDefault(x => x.Id == id) ?? c.CategoriasVivo.FirstOrDefault();
         if (sel is not null) { Categorias.SelectedItem = sel; Categorias.ScrollIntoView(sel); }
     }
@@ -67,7 +67,7 @@ public partial class TvEnVivo : UserControl, MainWindow.IEscena
             if (e.RemovedItems.Count > 0) Categorias.SelectedItem = e.RemovedItems[0];
             return;
         }
-        TituloCanales.Text = cat.Id == "" ? "Todos Canales" : cat.Nombre;
+        TituloCanales.Text = cat.Id == Categoria.Todos ? "Todos Canales" : cat.Nombre;
         PintarCanales();
     }
 
@@ -79,7 +79,7 @@ public partial class TvEnVivo : UserControl, MainWindow.IEscena
         _lista = q.Length > 0 ? c.Buscar(TipoItem.Canal, q, cat.Id) : c.Filtrar(TipoItem.Canal, cat.Id);
         Canales.ItemsSource = _lista.Select((it, i) => new FilaCanal { Item = it, Orden = i + 1 }).ToList();
         SinCanales.Visibility = _lista.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-        SinCanales.Text = cat.Id == "Fav" ? "Sin canales favoritos. Pulsa F sobre un canal para guardarlo."
+        SinCanales.Text = cat.Id == Categoria.Favoritos ? "Sin canales favoritos. Pulsa F sobre un canal para guardarlo."
                         : q.Length > 0 ? $"Sin resultados para \"{q}\"." : "Esta categoría no tiene canales.";
         if (_lista.Count > 0)
             Canales.SelectedIndex = Math.Max(0, _lista.FindIndex(x => x.Id == _previa?.Id));
@@ -231,7 +231,7 @@ public partial class TvEnVivo : UserControl, MainWindow.IEscena
         {
             App.Prefs.AlternarFavorito(fila.Item);
             e.Handled = true;
-            if (Categorias.SelectedItem is Categoria { Id: "Fav" }) PintarCanales();
+            if (Categorias.SelectedItem is Categoria { Id: Categoria.Favoritos }) PintarCanales();
         }
     }
 

@@ -28,8 +28,8 @@ public sealed class Catalogo
         await Task.WhenAll(catsT, canalesT);
         Canales = canalesT.Result;
         var conCanales = new HashSet<string>(Canales.Select(c => c.CategoriaId));
-        var lista = new List<Categoria> { new("", "Todos los canales"), new("Fav", "Favoritos") };
-        lista.Add(new Categoria("MostViewed", "Los Mas Vistos"));
+        var lista = new List<Categoria> { new(Categoria.Todos, "Todos los canales"), new(Categoria.Favoritos, "Favoritos") };
+        lista.Add(new Categoria(Categoria.MasVistos, "Los Mas Vistos"));
         lista.AddRange(catsT.Result.Where(c => conCanales.Contains(c.Id)));
         CategoriasVivo = lista;
         MasVistos = await Xtream.MasVistosAsync(Canales.Where(c => !EsAdultoAuto(c, TipoItem.Canal)).ToList(),
@@ -50,8 +50,8 @@ public sealed class Catalogo
         var seT = Xtream.ItemsAsync(_s, TipoItem.Serie, token: ct);
         await Task.WhenAll(cpT, csT, pT, seT);
         Peliculas = pT.Result; Series = seT.Result;
-        CategoriasPeliculas = new List<Categoria> { new("", "Todo"), new("Fav", "Favoritos") }.Concat(cpT.Result).ToList();
-        CategoriasSeries = new List<Categoria> { new("", "Todo"), new("Fav", "Favoritos") }.Concat(csT.Result).ToList();
+        CategoriasPeliculas = new List<Categoria> { new(Categoria.Todos, "Todo"), new(Categoria.Favoritos, "Favoritos") }.Concat(cpT.Result).ToList();
+        CategoriasSeries = new List<Categoria> { new(Categoria.Todos, "Todo"), new(Categoria.Favoritos, "Favoritos") }.Concat(csT.Result).ToList();
         VodListo = true;
         Cambio?.Invoke();
     }
@@ -78,12 +78,12 @@ public sealed class Catalogo
     {
         IEnumerable<Item> lista = categoriaId switch
         {
-            "" => Todo(t),
-            "Fav" => App.Prefs.Favoritos.Where(f => f.Tipo == t).Select(f => f.ComoItem()),
-            "MostViewed" => MasVistos,
+            Categoria.Todos => Todo(t),
+            Categoria.Favoritos => App.Prefs.Favoritos.Where(f => f.Tipo == t).Select(f => f.ComoItem()),
+            Categoria.MasVistos => MasVistos,
             _ => Todo(t).Where(i => i.Tiene(categoriaId))
         };
-        if (!App.ParentalDesbloqueado && (categoriaId == "" || categoriaId == "Fav" || categoriaId == "MostViewed"))
+        if (!App.ParentalDesbloqueado && (categoriaId == Categoria.Todos || categoriaId == Categoria.Favoritos || categoriaId == Categoria.MasVistos))
         {
             lista = lista.Where(i => !Bloqueada(i.CategoriaId, t));
         }
