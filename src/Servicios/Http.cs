@@ -17,7 +17,7 @@ public static class Http
         {
             Timeout = lectura,
         };
-        cliente.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "RalsaRexWindows");
+        cliente.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", Config.UserAgent);
         return cliente;
     }
 }
