@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using RalsaRex.Servicios;
-using static RalsaRex.Servicios.Sesion;
-using Y = System.Windows.Input.Key;
 using System.Linq;
 
 namespace RalsaRex;
@@ -320,7 +318,7 @@ public partial class DetalleSerieWindow : Window
 
     private async void Episodio_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key is Y.Enter or Y.Space && (sender as FrameworkElement)?.DataContext is FilaEpisodio fila)
+        if (e.Key is Key.Enter or Key.Space && (sender as FrameworkElement)?.DataContext is FilaEpisodio fila)
         {
             e.Handled = true;
             await ReproducirAsync(fila.Episodio);
@@ -358,7 +356,7 @@ public partial class DetalleSerieWindow : Window
     private void Cerrar_Click(object sender, RoutedEventArgs e) => Close();
     private void Ventana_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == Y.Escape) Close();
+        if (e.Key == Key.Escape) Close();
     }
 
     private void Arrastrar(object sender, MouseButtonEventArgs e)
