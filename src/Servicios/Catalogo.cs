@@ -145,7 +145,7 @@ public sealed class Catalogo
         }
         try
         {
-            var dia = int.Parse(m.Groups[1].Value);
+            var primero = int.Parse(m.Groups[1].Value);
             var mesTxt = m.Groups[2].Value.ToLowerInvariant();
             var meses = new Dictionary<string, int>
             {
@@ -153,11 +153,11 @@ public sealed class Catalogo
                 ["may"] = 5, ["jun"] = 6, ["jul"] = 7, ["aug"] = 8, ["ago"] = 8, ["sep"] = 9,
                 ["oct"] = 10, ["nov"] = 11, ["dec"] = 12, ["dic"] = 12,
             };
-            int mes, dia2;
-            if (int.TryParse(mesTxt, out var n)) { mes = dia; dia2 = n; }
-            else { dia2 = dia; mes = meses.TryGetValue(mesTxt[..3], out var mv) ? mv : DateTime.Now.Month; }
+            int mes, dia;
+            if (int.TryParse(mesTxt, out var n)) { mes = primero; dia = n; }
+            else { dia = primero; mes = meses.TryGetValue(mesTxt[..3], out var mv) ? mv : DateTime.Now.Month; }
             var hh = int.Parse(m.Groups[3].Value) % 12 + (m.Groups[5].Value.ToLowerInvariant() == "pm" ? 12 : 0);
-            return new DateTime(DateTime.Now.Year, mes, dia2, hh, int.Parse(m.Groups[4].Value), 0);
+            return new DateTime(DateTime.Now.Year, mes, dia, hh, int.Parse(m.Groups[4].Value), 0);
         }
         catch { return null; }
     }
