@@ -83,7 +83,7 @@ public sealed class Catalogo
             Categoria.MasVistos => MasVistos,
             _ => Todo(t).Where(i => i.Tiene(categoriaId))
         };
-        if (!App.ParentalDesbloqueado && (categoriaId == Categoria.Todos || categoriaId == Categoria.Favoritos || categoriaId == Categoria.MasVistos))
+        if (!App.ParentalDesbloqueado && categoriaId is Categoria.Todos or Categoria.Favoritos or Categoria.MasVistos)
         {
             lista = lista.Where(i => !Bloqueada(i.CategoriaId, t));
         }
