@@ -308,7 +308,7 @@ public partial class DetalleSerieWindow : Window
         if (_seleccionado is not null) await ReproducirAsync(_seleccionado);
     }
 
-    private async void Episodio_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private async void Episodio_Click(object sender, MouseButtonEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is FilaEpisodio fila)
         {
@@ -316,7 +316,7 @@ public partial class DetalleSerieWindow : Window
         }
     }
 
-    private async void Episodio_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private async void Episodio_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key is Key.Enter or Key.Space && (sender as FrameworkElement)?.DataContext is FilaEpisodio fila)
         {
@@ -325,7 +325,7 @@ public partial class DetalleSerieWindow : Window
         }
     }
 
-    private void Episodio_Hover(object sender, System.Windows.Input.MouseEventArgs e)
+    private void Episodio_Hover(object sender, MouseEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is FilaEpisodio fila)
         {
@@ -354,7 +354,7 @@ public partial class DetalleSerieWindow : Window
     }
 
     private void Cerrar_Click(object sender, RoutedEventArgs e) => Close();
-    private void Ventana_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void Ventana_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Escape) Close();
     }

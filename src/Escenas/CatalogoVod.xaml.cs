@@ -19,7 +19,7 @@ namespace RalsaRex.Escenas
         public string Titulo => _tipo == TipoItem.Pelicula ? "PELÍCULAS" : "SERIES";
         public string Ayuda => "Clic ficha  •  Doble clic o Enter abrir  •  M categorías  •  F favorito  •  Esc regresar";
 
-        private System.Collections.Generic.List<TarjetaVod> _todas = new();
+        private List<TarjetaVod> _todas = new();
         private int _mostradas;
         private const int Pagina = 200;
         private readonly System.Windows.Threading.DispatcherTimer _debounce = new() { Interval = TimeSpan.FromMilliseconds(140) };
@@ -84,7 +84,7 @@ namespace RalsaRex.Escenas
         }
 
         // ---------- búsqueda y rejilla ----------
-        private void Busqueda_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void Busqueda_TextChanged(object sender, TextChangedEventArgs e)
         {
             // Las películas son decenas de miles: se filtra solo con timer, al terminar de escribir.
             _debounce.Stop();
@@ -165,7 +165,7 @@ namespace RalsaRex.Escenas
         // ---------- ficha: clic arma (muestra los datos); doble clic reproduce ----------
         private async void Tarjeta_Click(object sender, MouseButtonEventArgs e)
         {
-            if (sender is not System.Windows.FrameworkElement fe || fe.DataContext is not TarjetaVod t) return;
+            if (sender is not FrameworkElement fe || fe.DataContext is not TarjetaVod t) return;
             if (_armada?.Id == t.Item.Id && ColFicha.Width.Value > 0) { await AbrirAsync(t.Item); return; }
             await ArmarAsync(t.Item);
         }
@@ -256,14 +256,14 @@ namespace RalsaRex.Escenas
 
         private async void Tarjeta_KeyDown(object sender, KeyEventArgs e)
         {
-            if (sender is not System.Windows.FrameworkElement fe || fe.DataContext is not TarjetaVod t) return;
+            if (sender is not FrameworkElement fe || fe.DataContext is not TarjetaVod t) return;
             if (e.Key == Key.Enter) { e.Handled = true; if (_armada?.Id == t.Item.Id) await AbrirAsync(t.Item); else await ArmarAsync(t.Item); }
             else if (e.Key == Key.F) { App.Prefs.AlternarFavorito(t.Item); Refrescar(); e.Handled = true; }
         }
 
         private void Tarjeta_ClickDerecho(object sender, MouseButtonEventArgs e)
         {
-            if (sender is not System.Windows.FrameworkElement fe || fe.DataContext is not TarjetaVod t) return;
+            if (sender is not FrameworkElement fe || fe.DataContext is not TarjetaVod t) return;
             var menu = new ContextMenu();
             var reproducir = new MenuItem { Header = _tipo == TipoItem.Pelicula ? "Reproducir" : "Ver episodios" };
             reproducir.Click += async (_, _) => await AbrirAsync(t.Item);
@@ -295,7 +295,7 @@ namespace RalsaRex.Escenas
         {
             base.OnPreviewKeyDown(e);
             // M también actúa desde la rejilla, no solo dentro del cajón de categorías.
-            if (e.Key == Key.M && e.OriginalSource is not System.Windows.Controls.TextBox)
+            if (e.Key == Key.M && e.OriginalSource is not TextBox)
             {
                 AlternarCajon();
                 e.Handled = true;

@@ -113,8 +113,8 @@ namespace RalsaRex.Escenas
         private void Hora()
         {
             var ahora = DateTime.Now;
-            Reloj.Text = ahora.ToString("h:mm tt", System.Globalization.CultureInfo.GetCultureInfo("en-US"));
-            var dia = ahora.ToString("ddd, MMM d, yyyy", System.Globalization.CultureInfo.GetCultureInfo("es-MX"));
+            Reloj.Text = ahora.ToString("h:mm tt", CultureInfo.GetCultureInfo("en-US"));
+            var dia = ahora.ToString("ddd, MMM d, yyyy", CultureInfo.GetCultureInfo("es-MX"));
             Fecha.Text = char.ToUpper(dia[0]) + dia[1..];
         }
 

@@ -10,7 +10,7 @@ namespace RalsaRex.Escenas;
 /// Escena Plataformas: por defecto muestra una pantalla de cadenas con el logo de cada
 /// proveedor; al entrar se carga el bundle de la marca y se exploran sus títulos.
 /// </summary>
-public partial class Plataformas : System.Windows.Controls.UserControl, MainWindow.IEscena
+public partial class Plataformas : UserControl, MainWindow.IEscena
 {
     private Plataforma? _actual;
     private List<Item> _bundle = new();
