@@ -11,7 +11,7 @@ public sealed record Reproducible
     /// <summary>Antes de reproducir se salta hasta esta posición (segundos).</summary>
     public int Desde { get; set; }
     public Reproducible(string Titulo, List<string> Urls, bool EnVivo,
-                        Servicios.Historial.Entrada? Entrada, int DuracionSeg)
+                        Historial.Entrada? Entrada, int DuracionSeg)
     {
         this.Titulo = Titulo;
         this.Urls = Urls;
@@ -23,7 +23,7 @@ public sealed record Reproducible
     public string Titulo { get; init; }
     public List<string> Urls { get; init; }
     public bool EnVivo { get; init; }
-    public Servicios.Historial.Entrada? Entrada { get; init; }
+    public Historial.Entrada? Entrada { get; init; }
     public int DuracionSeg { get; init; }
 
     /// <summary>Si no es null, el reproductor la usa para pedir la siguiente.</summary>

@@ -60,7 +60,7 @@ public static class Reproductor
 
     // MARK: - Historial
 
-    public static Servicios.Historial.Entrada EntradaPelicula(Item it, string ext, string titulo = "") => new()
+    public static Historial.Entrada EntradaPelicula(Item it, string ext, string titulo = "") => new()
     {
         Id = it.Id,
         Tipo = TipoItem.Pelicula,
@@ -69,7 +69,7 @@ public static class Reproductor
         Extension = string.IsNullOrWhiteSpace(ext) ? it.Extension : ext,
     };
 
-    public static Servicios.Historial.Entrada EntradaEpisodio(Item serie, Episodio e, string nombreSerie, string imagenSerie) => new()
+    public static Historial.Entrada EntradaEpisodio(Item serie, Episodio e, string nombreSerie, string imagenSerie) => new()
     {
         Id = e.Id,
         Tipo = TipoItem.Serie,

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Windows;
-using RalsaRex;
 
 namespace RalsaRex.Servicios;
 
