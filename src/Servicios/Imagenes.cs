@@ -80,10 +80,9 @@ public static class Imagenes
     {
         try
         {
-            var carpeta = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalsaRex");
-            Directory.CreateDirectory(carpeta);
+            Directory.CreateDirectory(Prefs.Carpeta);
             File.AppendAllText(
-                Path.Combine(carpeta, "imagenes.log"),
+                Path.Combine(Prefs.Carpeta, "imagenes.log"),
                 $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {que}: {url} {detalle}{Environment.NewLine}");
         }
         catch
